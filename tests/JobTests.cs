@@ -109,6 +109,15 @@ namespace DorreBex.Tests
                 Assert.Equal(false, Session.Property(mail, "VellevioMail"));
                 Assert.Equal(true, Session.Property(mail, "VellevioNoEncryption"));
                 Assert.False(Session.Control<ComboBox>(s.Pane, "comboBoxDelivery").Enabled);
+
+                s.App.Close();
+                s.App.Receive("bob@example.org", "Question");
+                s.App.SwitchFolder(OlDefaultFolders.olFolderInbox);
+                Assert.False(s.Pane.Visible);
+                s.App.Reply();
+                Assert.True(s.Pane.Visible);
+                s.App.Discard();
+                Assert.False(s.Pane.Visible);
             }
         }
 
