@@ -52,9 +52,6 @@ namespace AddinExpress.OL
     {
         public delegate void OnComponentInitialize_EventHandler();
 
-        private ADXAddinModule owner;
-        private Outlook.Application application;
-
         public ADXOlFormsManager(IContainer container) { container.Add(this); }
 
         public List<ADXOlFormsCollectionItem> Items { get; } = new List<ADXOlFormsCollectionItem>();
@@ -62,14 +59,14 @@ namespace AddinExpress.OL
 
         public void SetOwner(ADXAddinModule module)
         {
-            owner = module;
+            Owner = module;
             module.Own(this);
         }
 
         /// <summary>Before the add-in sees a new inspector, its forms are in it.</summary>
         internal void Initialize(Outlook.Application app)
         {
-            application = app;
+            Application = app;
             Items.ForEach(i => i.Manager = this);
             OnInitialize?.Invoke();
             app.NewInspector += ApplyAll;
@@ -84,8 +81,8 @@ namespace AddinExpress.OL
 
         internal void ApplyAll(object window) { Items.ForEach(i => i.ApplyTo(window)); }
 
-        internal ADXAddinModule Owner { get { return owner; } }
-        internal Outlook.Application Application { get { return application; } }
+        internal ADXAddinModule Owner { get; private set; }
+        internal Outlook.Application Application { get; private set; }
     }
 
     public class ADXOlFormsCollectionItem : Component
