@@ -252,7 +252,6 @@ namespace Microsoft.Office.Interop.Outlook
     /// </summary>
     public class Application : OutlookObject, _Application
     {
-        private static Application running;
         private readonly Explorer explorer;
         internal readonly List<Inspector> Inspectors;
 
@@ -280,7 +279,7 @@ namespace Microsoft.Office.Interop.Outlook
             Store.Folders[OlDefaultFolders.olFolderSentMail] = new MAPIFolder { Name = "Sent Items", Store = Store };
             explorer = new Explorer { CurrentFolder = Store.Folders[OlDefaultFolders.olFolderInbox] };
             ActiveWindow = explorer;
-            running = this;
+            Running = this;
         }
 
         /// <summary>What creating Outlook's Application object gives: the running Outlook.</summary>
@@ -293,7 +292,7 @@ namespace Microsoft.Office.Interop.Outlook
             explorer = other.explorer;
         }
 
-        internal static Application Running { get { return running; } }
+        internal static Application Running { get; private set; }
 
         public object CreateItem(OlItemType itemType) { return new MailItem(this) { SenderEmailAddress = Sender }; }
         public Explorer ActiveExplorer() { return explorer; }
