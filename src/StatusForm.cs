@@ -173,12 +173,12 @@ namespace DorreBex
 
                         if (refresh == true)
                         {
-                            // The dialog is filled before it is shown, and the status is read back
-                            // from the mail afterwards because the dialog may have stored a newer
-                            // value on it.
+                            // The dialog is filled before it is shown, and shown only when a status
+                            // was found. The status is read back from the mail afterwards because
+                            // the dialog may have stored a newer value on it ("NOT-FOUND" when not).
                             StatusInfoForm f = new StatusInfoForm(user, activeMailItem, uid);
-                            await f.ShowInfoAsync();
-                            f.ShowDialog();
+                            if (await f.ShowInfoAsync())
+                                f.ShowDialog();
 
                             status = MailProperty.GetVellevioStatus(activeMailItem);
                             f = null;

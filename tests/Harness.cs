@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using AddinExpress.MSO;
 using AddinExpress.OL;
@@ -66,6 +67,18 @@ namespace DorreBex.Tests
         {
             for (int i = 0; i < 100 && !condition(); i++)
                 Thread.Sleep(100);
+        }
+
+        /// <summary>The user answers the next message box, shown on any thread, with its default button; false when none opens.</summary>
+        public static Task<bool> AnswerMessageBox()
+        {
+            return Task.Run(() =>
+            {
+                Form box = null;
+                Until(() => (box = System.Windows.Forms.Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm")) != null);
+                box?.Invoke(new MethodInvoker(box.Close));
+                return box != null;
+            });
         }
 
         public static int FreePort()

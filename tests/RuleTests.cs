@@ -143,6 +143,25 @@ namespace DorreBex.Tests
             }
         }
 
+        [Fact]
+        public void StatusButtonWithNoStatusFoundTurnsTheLineRed()
+        {
+            using (var s = new Session(sendAllMailsSecure: true))
+            {
+                s.App.Gateway = null;
+                s.App.NewMail("alice@example.com", "Hello");
+                s.App.Send();
+                s.App.SwitchFolder(OlDefaultFolders.olFolderSentMail);
+                var answered = Session.AnswerMessageBox();
+                Session.Control<Button>(s.StatusLine, "refreshButton").PerformClick();
+                Assert.True(answered.Result);
+                Session.Until(() => s.StatusLine.BackColor.ToArgb() != Color.LightYellow.ToArgb());
+                Assert.Equal(Color.FromArgb(255, 192, 192).ToArgb(), s.StatusLine.BackColor.ToArgb());
+                Assert.True(s.StatusLine.Enabled);
+                Assert.DoesNotContain("ObjectDisposedException", MLog.ReadLog());
+            }
+        }
+
         [Theory]
         [InlineData("1.0.1", true)]
         [InlineData("1.1.0", true)]
