@@ -162,6 +162,24 @@ namespace DorreBex.Tests
             }
         }
 
+        [Fact]
+        public void MailWithACertificateIsNotProtectedAgain()
+        {
+            const string securityFlags = "http://schemas.microsoft.com/mapi/proptag/0x6E010003";
+            using (var s = new Session(sendAllMailsSecure: true))
+            {
+                foreach (var (flags, logged) in new[] { (1, "Already encrypted with certificate"), (2, "Already signed with certificate") })
+                {
+                    s.App.NewMail("alice@example.com", "Secret").PropertyAccessor.SetProperty(securityFlags, flags);
+                    var answered = Session.AnswerMessageBox();
+                    MailItem sent = s.App.Send();
+                    Assert.True(answered.Result);
+                    Assert.Empty(Microsoft.Office.Interop.Outlook.Application.Headers(sent));
+                    Assert.Contains("Send :: " + logged, MLog.ReadLog());
+                }
+            }
+        }
+
         [Theory]
         [InlineData("1.0.1", true)]
         [InlineData("1.1.0", true)]
