@@ -21,8 +21,7 @@ namespace DorreBex
         #endregion
 
         /// <summary>
-        /// EncryptedMailOld has the same name as EncryptedMail, so the second check looks up the
-        /// same property again.
+        /// EncryptedMailOld is the property that older versions set, so older mails still count.
         /// </summary>
         public static bool HasVellevioProperty(this MailItem mailItem)
         {

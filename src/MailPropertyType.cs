@@ -16,10 +16,9 @@ namespace DorreBex
         [Description("VellevioNoEncryption")] VellevioNoEncryption,// Save option: Force mail not encrypted
 
         /// <summary>
-        /// These share their names with EncryptedMail and Queued, so both members read and write
-        /// the same user property.
+        /// The names that older versions gave EncryptedMail and Queued.
         /// </summary>
-        [Description("VellevioMail")] EncryptedMailOld,//alte Property
-        [Description("VellevioQueued")] QueuedOld,//alte Property
+        [Description("EncryptedMail")] EncryptedMailOld,//alte Property
+        [Description("Queued")] QueuedOld,//alte Property
     }
 }

@@ -118,6 +118,11 @@ namespace DorreBex.Tests
                 Assert.True(s.Pane.Visible);
                 s.App.Discard();
                 Assert.False(s.Pane.Visible);
+
+                // A mail protected by an older version carries the older property.
+                s.App.Receive("bob@example.org", "Old").UserProperties.Add("EncryptedMail", OlUserPropertyType.olYesNo, false, 1).Value = true;
+                s.App.Select(2);
+                Assert.True(s.Pane.Visible);
             }
         }
 
