@@ -115,9 +115,8 @@ namespace DorreBex
                 catch(System.Exception ex)
                 {
                     MLog.Log(ex.Message);
-                    // An unavailable PropertyAccessor counts as encrypted here, while a failed
-                    // property read below counts as not encrypted.
-                    return true;
+                    // Nothing could be verified, so the mail does not count as encrypted.
+                    return false;
                 }
 
                 var flags = (int)propertyAccessor.GetProperty(PR_SECURITY_FLAGS);
@@ -151,7 +150,7 @@ namespace DorreBex
                 catch (System.Exception ex)
                 {
                     MLog.Log(ex.Message);
-                    // Unlike the encryption check, an unavailable accessor counts as not signed.
+                    // As in the encryption check, an unavailable accessor counts as not signed.
                     return false;
                 }
 
