@@ -26,7 +26,7 @@ namespace DorreBex
 
         public string API_URL { get; set; } = "https://api.vendor.example/api";
 
-        public System.Timers.Timer timerRefresh;
+        public System.Windows.Forms.Timer timerRefresh;
 
         private System.ComponentModel.IContainer components;
         private AddinExpress.MSO.ADXOutlookAppEvents adxOutlookAppEvents1;
@@ -370,7 +370,7 @@ namespace DorreBex
             return external;
         }
 
-        private void Timer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
+        private void Timer_Elapsed(object sender, EventArgs e)
         {
             try
             {
@@ -383,15 +383,22 @@ namespace DorreBex
         }
 
         /// <summary>
-        /// async void: exceptions after the first await are not seen by the callers' try/catch.
-        /// checkVersion runs after the options refresh, so captions reflect fresh data. It is
-        /// called from a timer thread and touches ribbon captions.
+        /// async void: exceptions after the first await are not seen by the callers' try/catch, so
+        /// they are caught here. checkVersion runs after the options refresh, so captions reflect
+        /// fresh data.
         /// </summary>
         private async void GetInfoOptions()
         {
-            if (User.GotAccess())
-                await User.ApiCustomerDeliveryOptions();
-            checkVersion();
+            try
+            {
+                if (User.GotAccess())
+                    await User.ApiCustomerDeliveryOptions();
+                checkVersion();
+            }
+            catch (Exception ex)
+            {
+                MLog.Log(ex.Message);
+            }
         }
 
         /// <summary>
@@ -423,10 +430,10 @@ namespace DorreBex
         {
             GetInfoOptions();
 
-            // 5 * 60 * 1000 ms = 300000 ms. The System.Timers.Timer fires on a thread-pool thread,
-            // not on Outlook's UI thread.
-            timerRefresh = new System.Timers.Timer(5 * 60 * 1000); // every 5 minutes
-            timerRefresh.Elapsed += Timer_Elapsed;
+            // 5 * 60 * 1000 ms = 300000 ms. The Windows Forms timer fires on Outlook's UI thread,
+            // which owns the ribbon captions and the user's state.
+            timerRefresh = new System.Windows.Forms.Timer { Interval = 5 * 60 * 1000 }; // every 5 minutes
+            timerRefresh.Tick += Timer_Elapsed;
             timerRefresh.Start();
         }
 
@@ -482,9 +489,7 @@ namespace DorreBex
                     // so an update notice appears only when both formats hold.
                     if (ourVersion.Length == 4 && lastVersion.Length == 3)
                     {
-                        // Int32.Parse throws on a non-numeric part. Timer_Elapsed catches that,
-                        // but a throw here during startup would end up inside the async void
-                        // GetInfoOptions instead.
+                        // Int32.Parse throws on a non-numeric part; GetInfoOptions catches that.
                         int ourMajor = Int32.Parse(ourVersion[0]);
                         int ourMinor = Int32.Parse(ourVersion[1]);
                         int ourPatch = Int32.Parse(ourVersion[2]);

@@ -187,6 +187,7 @@ namespace DorreBex.Tests
         [InlineData("1.0.0", false)]
         [InlineData("0.9.9", false)]
         [InlineData("2.0", false)]
+        [InlineData("1.x.0", false)]
         public void NewerVersionOnlyWhenMajorMinorOrPatchIsHigher(string latest, bool newer)
         {
             using (var server = new FixedServer(200, Delivered.Replace("VERSION", latest)))
