@@ -357,14 +357,21 @@ namespace DorreBex
             foreach (Microsoft.Office.Interop.Outlook.Recipient recipient in recipients)
             {
                 // Reads the recipient's SMTP address (PR_SMTP_ADDRESS), used only for the log
-                // line. If the property is missing, this throws and the whole send handler skips
-                // processing.
-                string test = recipient.PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x39FE001E").ToString();
+                // line. A recipient without the property logs its address instead.
+                string test;
+                try
+                {
+                    test = recipient.PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x39FE001E").ToString();
+                }
+                catch (Exception)
+                {
+                    test = recipient.Address;
+                }
 
                 if (recipient.AddressEntry.AddressEntryUserType != Microsoft.Office.Interop.Outlook.OlAddressEntryUserType.olExchangeUserAddressEntry)
                     external = true;
 
-                MLog.Log(String.Format($"{recipient.Name} SMTP={test} External={(recipient.AddressEntry.AddressEntryUserType != Microsoft.Office.Interop.Outlook.OlAddressEntryUserType.olExchangeUserAddressEntry)}"));
+                MLog.Log($"{recipient.Name} SMTP={test} External={(recipient.AddressEntry.AddressEntryUserType != Microsoft.Office.Interop.Outlook.OlAddressEntryUserType.olExchangeUserAddressEntry)}");
             }
 
             return external;

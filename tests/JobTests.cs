@@ -159,6 +159,11 @@ namespace DorreBex.Tests
                 Assert.Equal("false", Session.Header(s.App.Send(), "X-Vellevio-Encrypt"));
                 s.App.NewMail("exchange:erin@example.com");
                 Assert.Empty(Microsoft.Office.Interop.Outlook.Application.Headers(s.App.Send()));
+
+                // A plain internet recipient without an SMTP address property is external too.
+                s.App.Gateway = null;
+                s.App.NewMail("exchange:erin@example.com").Recipients.Add("dave@example.org");
+                Assert.Equal("false", Session.Header(s.App.Send(), "X-Vellevio-Encrypt"));
             }
         }
 
