@@ -289,7 +289,9 @@ namespace DorreBex
                                     }
                                     catch (Exception ex)
                                     {
+                                        // The protected mail could not be checked, so it is not sent.
                                         MLog.Log(ex.Message);
+                                        e.Cancel = true;
                                     }
                                 }
                                 finally
