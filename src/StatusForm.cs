@@ -32,16 +32,16 @@ namespace DorreBex
         }
 
         /// <summary>
-        /// Callable from any thread. Only the label text is marshalled through BeginInvoke;
-        /// BackColor is set directly on the calling thread in both branches.
+        /// Callable from any thread. From another thread, BackColor and the label text are
+        /// marshalled through BeginInvoke.
         /// </summary>
         public void SetText(System.Drawing.Color color, string text)
         {
             if (encryptMailStatusLabel.InvokeRequired)
             {
-                this.BackColor = color;
                 encryptMailStatusLabel.BeginInvoke(new MethodInvoker(() =>
                 {
+                    this.BackColor = color;
                     encryptMailStatusLabel.Text = text;
                 }));
             }

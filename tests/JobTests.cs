@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using DorreBex.Properties;
 using Microsoft.Office.Interop.Outlook;
@@ -185,6 +186,13 @@ namespace DorreBex.Tests
                 Assert.True(new StatusInfoForm(s.Module.User, sent, (string)Session.Property(sent, "VellevioUID")).ShowInfoAsync().Result);
                 s.App.Select(1);
                 Assert.Equal(Color.FromArgb(192, 255, 192), s.StatusLine.BackColor);
+
+                // SetText may be called from another thread.
+                Control.CheckForIllegalCrossThreadCalls = true;
+                try { Task.Run(() => s.StatusLine.SetText(Color.FromArgb(255, 192, 192), Resources.SentEncrypted)).Wait(); }
+                finally { Control.CheckForIllegalCrossThreadCalls = false; }
+                Session.Until(() => { System.Windows.Forms.Application.DoEvents(); return s.StatusLine.BackColor.R == 255; });
+                Assert.Equal(Color.FromArgb(255, 192, 192), s.StatusLine.BackColor);
             }
         }
 

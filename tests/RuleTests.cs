@@ -155,7 +155,7 @@ namespace DorreBex.Tests
                 var answered = Session.AnswerMessageBox();
                 Session.Control<Button>(s.StatusLine, "refreshButton").PerformClick();
                 Assert.True(answered.Result);
-                Session.Until(() => s.StatusLine.BackColor.ToArgb() != Color.LightYellow.ToArgb());
+                Session.Until(() => { System.Windows.Forms.Application.DoEvents(); return s.StatusLine.BackColor.ToArgb() != Color.LightYellow.ToArgb(); });
                 Assert.Equal(Color.FromArgb(255, 192, 192).ToArgb(), s.StatusLine.BackColor.ToArgb());
                 Assert.True(s.StatusLine.Enabled);
                 Assert.DoesNotContain("ObjectDisposedException", MLog.ReadLog());
