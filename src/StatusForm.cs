@@ -181,6 +181,7 @@ namespace DorreBex
                                 f.ShowDialog();
 
                             status = MailProperty.GetVellevioStatus(activeMailItem);
+                            f.Dispose();
                             f = null;
                         }
 
