@@ -661,6 +661,7 @@ namespace DorreBex
                             if (composeForm != null)
                                 composeForm.ActivateInspector(mail);
                         }
+                        if (mail != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(mail);
                     }
                 }
             }
