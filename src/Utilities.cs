@@ -29,9 +29,11 @@ namespace DorreBex
         {
             try
             {
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(path);
-                if (rk == null) return "";
-                return (string)rk.GetValue(key);
+                using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(path))
+                {
+                    if (rk == null) return "";
+                    return (string)rk.GetValue(key);
+                }
             }
             catch { return ""; }
         }
@@ -40,22 +42,25 @@ namespace DorreBex
         {
             try
             {
-                RegistryKey rk = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(path);
-                if (rk == null) return "";
-                return (string)rk.GetValue(key);
+                using (RegistryKey rk = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(path))
+                {
+                    if (rk == null) return "";
+                    return (string)rk.GetValue(key);
+                }
             }
             catch { return ""; }
         }
 
         /// <summary>
-        /// This also creates a subkey with the same name as the value, and the opened key is not
-        /// closed.
+        /// This also creates a subkey with the same name as the value.
         /// </summary>
         public static void HKCU_SetRegistry(string path, string key, string value)
         {
-            RegistryKey rk = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(path);
-            rk.CreateSubKey(key);
-            rk.SetValue(key, value);
+            using (RegistryKey rk = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(path))
+            {
+                rk.CreateSubKey(key).Close();
+                rk.SetValue(key, value);
+            }
         }
 
         /// <summary>Returns the user agent string.</summary>

@@ -408,10 +408,12 @@ namespace DorreBex
             try
             {
 
-                RegistryKey rk = Registry.CurrentUser.OpenSubKey("Software\\DorreBex");
-                if (rk != null)
+                using (RegistryKey rk = Registry.CurrentUser.OpenSubKey("Software\\DorreBex"))
                 {
-                    HandleRegistry(rk);
+                    if (rk != null)
+                    {
+                        HandleRegistry(rk);
+                    }
                 }
             }
             catch (Exception e)
