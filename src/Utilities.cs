@@ -14,11 +14,11 @@ namespace DorreBex
             string release = HKLM_GetString(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ReleaseId");
 
             // Example: "Windows 10 Pro" with release "1909" gives "Microsoft Windows 10 Pro"
-            // followed directly by "Build 1909", with no space before "Build". An empty name gives
-            // "Windows".
-            return name != "" ? (name.StartsWith("Microsoft") ? "" : "Microsoft ") + name +
-            (servicePack != "" ? " " + servicePack : "") +
-            (release != "" ? "Build " + release : "") : "Windows";
+            // followed directly by "Build 1909", with no space before "Build". An empty or missing
+            // name gives "Windows".
+            return !string.IsNullOrEmpty(name) ? (name.StartsWith("Microsoft") ? "" : "Microsoft ") + name +
+            (!string.IsNullOrEmpty(servicePack) ? " " + servicePack : "") +
+            (!string.IsNullOrEmpty(release) ? "Build " + release : "") : "Windows";
 
         }
 
