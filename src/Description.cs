@@ -12,11 +12,13 @@ namespace DorreBex
         }
 
         /// <summary>
-        /// Falls back to the enum member's own name when it has no Description attribute.
+        /// Falls back to the value's own name when it is no single member or has no Description
+        /// attribute.
         /// </summary>
         public static explicit operator Description(Enum en)
         {
-            return Attribute.GetCustomAttribute(en.GetType().GetField(en.ToString()), typeof(Description)) as Description ?? new Description(en.ToString());
+            var field = en.GetType().GetField(en.ToString());
+            return (field == null ? null : Attribute.GetCustomAttribute(field, typeof(Description)) as Description) ?? new Description(en.ToString());
         }
     }
 }
