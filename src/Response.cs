@@ -50,12 +50,10 @@ namespace DorreBex
             Success = false;
         }
 
-        /// <summary>
-        /// Error is not copied by this constructor.
-        /// </summary>
         public Response(Response response)
         {
             Success = response.Success;
+            Error = response.Error;
             Message = response.Message;
             Data = response.Data;
             StatusCode = response.StatusCode;
