@@ -121,23 +121,23 @@ namespace DorreBex
         {
             try
             {
-                MLog.Log(String.Format($"Send :: Start logic"));
+                MLog.Log($"Send :: Start logic");
 
                 if (e.Item is Microsoft.Office.Interop.Outlook.MailItem)
                 {
-                    MLog.Log(String.Format($"Send :: Start Mail item"));
+                    MLog.Log($"Send :: Start Mail item");
                     Microsoft.Office.Interop.Outlook.MailItem mail = e.Item as Microsoft.Office.Interop.Outlook.MailItem;
                     // Two paths. If the mail is not yet marked for protection, decide now whether
                     // to protect it. If it is already marked, check it for certificate conflicts
                     // and for recipients who cannot receive it.
                     if (!MailProperty.VellevioEncryptionEnabled(mail))
                     {
-                        MLog.Log(String.Format($"Send :: Vellevio not enabled"));
+                        MLog.Log($"Send :: Vellevio not enabled");
                         // Mail that goes only to Exchange users is left untouched. It gets no
                         // headers and no prompt.
                         if (!ExternalRecipients(mail)) // Don't care about internal mails in EXCHANGE
                         {
-                            MLog.Log(String.Format($"Send :: No external recipients - Return"));
+                            MLog.Log($"Send :: No external recipients - Return");
                             try
                             {
                                 if (mail != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(mail);
@@ -153,18 +153,18 @@ namespace DorreBex
                         // as not protected. SendAllMailsSecure is not read in this method.
                         if (User.AskForAllMails)
                         {
-                            MLog.Log(String.Format($"Send :: Ask for all emails"));
+                            MLog.Log($"Send :: Ask for all emails");
                             DialogResult dialogResult = MessageBox.Show(Properties.Resources.QuestionSendSafe, Properties.Resources.Title, MessageBoxButtons.YesNoCancel);
                             if (dialogResult == System.Windows.Forms.DialogResult.Cancel)
                             {
-                                MLog.Log(String.Format($"Send :: Ask for all emails - Dont send"));
+                                MLog.Log($"Send :: Ask for all emails - Dont send");
                                 // On Cancel the send is stopped, but the code still falls through
                                 // and sets Encrypt "false" on the item.
                                 e.Cancel = true;
                             }
                             else if (dialogResult == System.Windows.Forms.DialogResult.Yes)
                             {
-                                MLog.Log(String.Format($"Send :: Ask for all emails - Yes"));
+                                MLog.Log($"Send :: Ask for all emails - Yes");
                                 sendsafe = true;
                                 // Named properties in this PS_INTERNET_HEADERS namespace are
                                 // written out as X- headers in the outgoing message, which is how
@@ -174,13 +174,13 @@ namespace DorreBex
                                 // The unique ID is a random GUID followed by an MD5 of the sender
                                 // address. The GUID keeps each send unique, and the hash ties the
                                 // ID to the sender without showing the address.
-                                string PUID = String.Format($"{Guid.NewGuid()}-{CreateMD5(mail.SenderEmailAddress)}");
+                                string PUID = $"{Guid.NewGuid()}-{CreateMD5(mail.SenderEmailAddress)}";
                                 mail.PropertyAccessor.SetProperty(HeaderNameSpace + "X-Vellevio-UID", PUID);
                                 MailProperty.SetUserProperty(mail, MailPropertyType.VellevioUID, PUID);
                             }
                             else
                             {
-                                MLog.Log(String.Format($"Send :: Ask for all emails - Else"));
+                                MLog.Log($"Send :: Ask for all emails - Else");
                                 string HeaderNameSpace = "http://schemas.microsoft.com/mapi/string/{00020386-0000-0000-C000-000000000046}/";
                                 mail.PropertyAccessor.SetProperty(HeaderNameSpace + "X-Vellevio-Processed", "true");
                                 mail.PropertyAccessor.SetProperty(HeaderNameSpace + "X-Vellevio-Active-No", "true");
@@ -190,63 +190,63 @@ namespace DorreBex
                         // so the final PUID replaces the one written in the Yes branch.
                         if (sendsafe)
                         {
-                            MLog.Log(String.Format($"Send :: Ask for all emails - Send secure"));
+                            MLog.Log($"Send :: Ask for all emails - Send secure");
                             string HeaderNameSpace = "http://schemas.microsoft.com/mapi/string/{00020386-0000-0000-C000-000000000046}/";
                             mail.PropertyAccessor.SetProperty(HeaderNameSpace + "X-Vellevio-Encrypt", "true");
-                            string PUID = String.Format($"{Guid.NewGuid()}-{CreateMD5(mail.SenderEmailAddress)}");
+                            string PUID = $"{Guid.NewGuid()}-{CreateMD5(mail.SenderEmailAddress)}";
                             mail.PropertyAccessor.SetProperty(HeaderNameSpace + "X-Vellevio-UID", PUID);
                             MailProperty.SetUserProperty(mail, MailPropertyType.VellevioUID, PUID);
                         }
                         else
                         {
-                            MLog.Log(String.Format($"Send :: Ask for all emails - Dont send secure"));
+                            MLog.Log($"Send :: Ask for all emails - Dont send secure");
                             string HeaderNameSpace = "http://schemas.microsoft.com/mapi/string/{00020386-0000-0000-C000-000000000046}/";
                             mail.PropertyAccessor.SetProperty(HeaderNameSpace + "X-Vellevio-Encrypt", "false");
                         }
                     }
                     else
                     {
-                        MLog.Log(String.Format($"Send :: Vellevio Email"));
+                        MLog.Log($"Send :: Vellevio Email");
                         // Ok, it's a vellevio email
                         // Is it encrypted with any keys?
                         if (MailProperty.IsEncryptedWithACertificate(mail))
                         {
-                            MLog.Log(String.Format($"Send :: Already encrypted with certificate"));
+                            MLog.Log($"Send :: Already encrypted with certificate");
                             MessageBox.Show(Properties.Resources.DoubleEncryption, Properties.Resources.Title);
                         }
                         else if (MailProperty.IsSignedWithACertificate(mail))
                         {
-                            MLog.Log(String.Format($"Send :: Already signed with certificate"));
+                            MLog.Log($"Send :: Already signed with certificate");
                             MessageBox.Show(Properties.Resources.EncryptionAndSigned, Properties.Resources.Title);
                         }
                         else
                         {
-                            MLog.Log(String.Format($"Send :: No certificate involved"));
+                            MLog.Log($"Send :: No certificate involved");
                             // Each read of GetInspector can return a new COM reference. Only the
                             // one kept in the local variable below is released.
                             if (mail.GetInspector != null)
                             {
-                                MLog.Log(String.Format($"Send :: Got inspector"));
+                                MLog.Log($"Send :: Got inspector");
                                 Microsoft.Office.Interop.Outlook.Inspector inspector = mail.GetInspector;
                                 try
                                 {
                                     try
                                     {
-                                        MLog.Log(String.Format($"Send :: Setting headers"));
+                                        MLog.Log($"Send :: Setting headers");
                                         string HeaderNameSpace = "http://schemas.microsoft.com/mapi/string/{00020386-0000-0000-C000-000000000046}/";
                                         mail.PropertyAccessor.SetProperty(HeaderNameSpace + "X-Vellevio-Encrypt", "true");
                                         mail.PropertyAccessor.SetProperty(HeaderNameSpace + "X-Vellevio-Active-Yes", "true");
                                         mail.PropertyAccessor.SetProperty(HeaderNameSpace + "X-Vellevio-Queues", MailProperty.GetVellevioQueues(mail));
-                                        MLog.Log(String.Format($"Send :: Setting PUID"));
-                                        string PUID = String.Format($"{Guid.NewGuid()}-{CreateMD5(mail.SenderEmailAddress)}");
+                                        MLog.Log($"Send :: Setting PUID");
+                                        string PUID = $"{Guid.NewGuid()}-{CreateMD5(mail.SenderEmailAddress)}";
                                         mail.PropertyAccessor.SetProperty(HeaderNameSpace + "X-Vellevio-UID", PUID);
                                         MailProperty.SetUserProperty(mail, MailPropertyType.VellevioUID, PUID);
 
-                                        MLog.Log(String.Format($"Send :: Resolve Recipients"));
+                                        MLog.Log($"Send :: Resolve Recipients");
                                         // Recipients must be resolved before the lookup so that it
                                         // sees final addresses rather than typed names.
                                         mail.Recipients.ResolveAll();
-                                        MLog.Log(String.Format($"Send :: Resolved Recipients"));
+                                        MLog.Log($"Send :: Resolved Recipients");
 
                                         // When no compose pane is attached to this inspector, the
                                         // mail goes out without the recipient check.
@@ -272,18 +272,18 @@ namespace DorreBex
                                             // is not ignored.
                                             if (!MailProperty.IsChecked(mail) && !MailProperty.IgnoreDelivery(mail))
                                             {
-                                                MLog.Log(String.Format($"Send :: Email not checked"));
+                                                MLog.Log($"Send :: Email not checked");
                                                 composeForm.ShowCant();
                                                 e.Cancel = true;
                                             }
                                             else
                                             {
-                                                MLog.Log(String.Format($"Send :: Email is checked - Sending it"));
+                                                MLog.Log($"Send :: Email is checked - Sending it");
                                             }
                                         }
                                         else
                                         {
-                                            MLog.Log(String.Format($"Send :: Composeform not found"));
+                                            MLog.Log($"Send :: Composeform not found");
                                         }
 
                                     }
@@ -315,11 +315,11 @@ namespace DorreBex
                                 {
                                     // A Open Reply - Dont allow sending encrypted messages
                                     e.Cancel = true;
-                                    MLog.Log(String.Format($"Send :: No inspector but got Explorer"));
+                                    MLog.Log($"Send :: No inspector but got Explorer");
                                 }
                                 else
                                 {
-                                    MLog.Log(String.Format($"Send :: No inspector and No Explorer"));
+                                    MLog.Log($"Send :: No inspector and No Explorer");
                                 }
                             }
                         }
@@ -341,7 +341,7 @@ namespace DorreBex
                 MLog.Log(ex.Message);
             }
             // Records the final decision, including cancels made by the branches above.
-            MLog.Log(String.Format($"Send - Send the email? : {(e.Cancel ? "False" : "True")}"));
+            MLog.Log($"Send - Send the email? : {(e.Cancel ? "False" : "True")}");
         }
 
         /// <summary>
