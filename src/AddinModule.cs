@@ -22,9 +22,9 @@ namespace DorreBex
 
     public class AddinModule : AddinExpress.MSO.ADXAddinModule
     {
-        private const string hostname = "https://api.vendor.example/api";
+        private const string defaultApiUrl = "https://api.vendor.example/api";
 
-        public string API_URL { get; set; } = "https://api.vendor.example/api";
+        public string API_URL { get; set; } = defaultApiUrl;
 
         public System.Windows.Forms.Timer timerRefresh;
 
@@ -360,34 +360,34 @@ namespace DorreBex
             {
                 // Reads the recipient's SMTP address (PR_SMTP_ADDRESS), used only for the log
                 // line. A recipient without the property logs its address instead.
-                string test;
+                string smtp;
                 try
                 {
-                    test = recipient.PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x39FE001E").ToString();
+                    smtp = recipient.PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x39FE001E").ToString();
                 }
                 catch (Exception)
                 {
-                    test = recipient.Address;
+                    smtp = recipient.Address;
                 }
 
                 if (recipient.AddressEntry.AddressEntryUserType != Microsoft.Office.Interop.Outlook.OlAddressEntryUserType.olExchangeUserAddressEntry)
                     external = true;
 
-                MLog.Log($"{recipient.Name} SMTP={test} External={(recipient.AddressEntry.AddressEntryUserType != Microsoft.Office.Interop.Outlook.OlAddressEntryUserType.olExchangeUserAddressEntry)}");
+                MLog.Log($"{recipient.Name} SMTP={smtp} External={(recipient.AddressEntry.AddressEntryUserType != Microsoft.Office.Interop.Outlook.OlAddressEntryUserType.olExchangeUserAddressEntry)}");
             }
 
             return external;
         }
 
-        private void Timer_Elapsed(object sender, EventArgs e)
+        private void TimerRefresh_Tick(object sender, EventArgs e)
         {
             try
             {
                 GetInfoOptions();
             }
-            catch (Exception ec)
+            catch (Exception ex)
             {
-                MLog.Log(ec.Message);
+                MLog.Log(ex.Message);
             }
         }
 
@@ -423,7 +423,7 @@ namespace DorreBex
 
             // An empty ApiURL in the user settings falls back to the built-in host. The DEV, QA
             // and BETA modes come only from substrings of the URL.
-            API_URL = !string.IsNullOrEmpty(User.ApiURL) ? User.ApiURL : hostname;
+            API_URL = !string.IsNullOrEmpty(User.ApiURL) ? User.ApiURL : defaultApiUrl;
             DevMode = API_URL.ToLower().Contains("://dev") || API_URL.ToLower().Contains("://localhost");
             QaMode = API_URL.ToLower().Contains(".qa.");
             BetaMode = API_URL.ToLower().Contains(".beta.");
@@ -442,7 +442,7 @@ namespace DorreBex
             // 5 * 60 * 1000 ms = 300000 ms. The Windows Forms timer fires on Outlook's UI thread,
             // which owns the ribbon captions and the user's state.
             timerRefresh = new System.Windows.Forms.Timer { Interval = 5 * 60 * 1000 }; // every 5 minutes
-            timerRefresh.Tick += Timer_Elapsed;
+            timerRefresh.Tick += TimerRefresh_Tick;
             timerRefresh.Start();
         }
 
@@ -759,9 +759,9 @@ namespace DorreBex
                 Microsoft.Office.Interop.Outlook.MAPIFolder folder = (explorer as Microsoft.Office.Interop.Outlook.Explorer).CurrentFolder;
                 if (folder != null && folder.Store != null)
                 {
-                    Microsoft.Office.Interop.Outlook.MAPIFolder tmp = folder.Store.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderSentMail);
-                    if (tmp != null)
-                        CurrentlyInSent = folder.EntryID == tmp.EntryID;
+                    Microsoft.Office.Interop.Outlook.MAPIFolder sentFolder = folder.Store.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderSentMail);
+                    if (sentFolder != null)
+                        CurrentlyInSent = folder.EntryID == sentFolder.EntryID;
                 }
             }
             catch (Exception ex)
