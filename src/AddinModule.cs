@@ -564,20 +564,20 @@ namespace DorreBex
         {
             try
             {
-                Microsoft.Office.Interop.Outlook._MailItem mail = itemObject as Microsoft.Office.Interop.Outlook._MailItem;
+                Microsoft.Office.Interop.Outlook.MailItem mail = itemObject as Microsoft.Office.Interop.Outlook.MailItem;
                 if (mail != null)
                 {
                     ComposeForm composeForm = adxOlFormsCollectionItem1.GetCurrentForm() as ComposeForm;
                     if (composeForm != null)
                     {
                         if (composeForm.Active)
-                            composeForm.ShowEncryptedInfo((itemObject as Microsoft.Office.Interop.Outlook.MailItem), false);
+                            composeForm.ShowEncryptedInfo(mail, false);
                         else
                         {
                             // Waits briefly for the pane to become active before showing the info.
                             // This blocks Outlook's UI thread for half a second.
                             System.Threading.Thread.Sleep(500);
-                            composeForm.ShowEncryptedInfo((itemObject as Microsoft.Office.Interop.Outlook.MailItem), false);
+                            composeForm.ShowEncryptedInfo(mail, false);
                         }
                     }
                     if (mail != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(mail);
@@ -620,10 +620,10 @@ namespace DorreBex
                         // pane.
                         if (objSelection.Count == 1 && objSelection[1] is Microsoft.Office.Interop.Outlook.MailItem)
                         {
-                            object item = objSelection[1] as Microsoft.Office.Interop.Outlook.MailItem;
+                            Microsoft.Office.Interop.Outlook.MailItem item = objSelection[1] as Microsoft.Office.Interop.Outlook.MailItem;
                             ComposeForm composeForm = adxOlFormsCollectionItem1.GetForm(explorer) as ComposeForm;
                             if (composeForm != null)
-                                composeForm.NewMailSelected(item as Microsoft.Office.Interop.Outlook.MailItem);
+                                composeForm.NewMailSelected(item);
                             if (item != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(item);
                         }
                         System.Runtime.InteropServices.Marshal.ReleaseComObject(objSelection);

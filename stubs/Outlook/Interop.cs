@@ -168,9 +168,7 @@ namespace Microsoft.Office.Interop.Outlook
         }
     }
 
-    public interface _MailItem { }
-
-    public class MailItem : OutlookObject, _MailItem
+    public class MailItem : OutlookObject
     {
         private string to;
         public MailItem(_Application application) { Application = application; }
