@@ -24,20 +24,20 @@ namespace DorreBex
         /// Recurses only into Exchange distribution lists. A nested Outlook distribution list goes
         /// to GetSMTPForSingleEntry, hits its default case and gets the unknown-type message.
         /// </summary>
-        private static void HandleDistributionLisMembers(AddressEntry list, ref List<VellevioMailRecipient> listReceipients, bool lookupIncludeExchangeUsers, int cacheMinutes)
+        private static void HandleDistributionListMembers(AddressEntry list, List<VellevioMailRecipient> listRecipients, bool lookupIncludeExchangeUsers, int cacheMinutes)
         {
             foreach (AddressEntry adrEntry in list.Members)
             {
                 if (adrEntry.AddressEntryUserType == OlAddressEntryUserType.olExchangeDistributionListAddressEntry)
                 {
-                    HandleDistributionLisMembers(adrEntry, ref listReceipients, lookupIncludeExchangeUsers, cacheMinutes);
+                    HandleDistributionListMembers(adrEntry, listRecipients, lookupIncludeExchangeUsers, cacheMinutes);
                 }
                 else
                 {
                     var recipient = GetSMTPForSingleEntry(adrEntry, lookupIncludeExchangeUsers, cacheMinutes);
                     if (recipient != null)
                     {
-                        listReceipients.Add(recipient);
+                        listRecipients.Add(recipient);
                     }
                     else
                     {
@@ -61,7 +61,7 @@ namespace DorreBex
         /// </summary>
         public static List<VellevioMailRecipient> GetRecipientsAsList(this MailItem mailItem, bool lookupIncludeExchangeUsers, int cacheMinutes)
         {
-            List<VellevioMailRecipient> listReceipients = new List<VellevioMailRecipient>();
+            List<VellevioMailRecipient> listRecipients = new List<VellevioMailRecipient>();
             try
             {
 
@@ -77,14 +77,14 @@ namespace DorreBex
                             if (adrEntry.AddressEntryUserType == OlAddressEntryUserType.olExchangeDistributionListAddressEntry)
                             {
                                 //Sub-Distribution list
-                                HandleDistributionLisMembers(adrEntry, ref listReceipients, lookupIncludeExchangeUsers, cacheMinutes);
+                                HandleDistributionListMembers(adrEntry, listRecipients, lookupIncludeExchangeUsers, cacheMinutes);
                             }
                             else
                             {
                                 var recip = GetSMTPForSingleEntry(adrEntry, lookupIncludeExchangeUsers, cacheMinutes);
                                 if (recip != null)
                                 {
-                                    listReceipients.Add(recip);
+                                    listRecipients.Add(recip);
                                 }
                                 else
                                 {
@@ -107,7 +107,7 @@ namespace DorreBex
                         var recip = GetSMTPForSingleEntry(recipient, lookupIncludeExchangeUsers, cacheMinutes);
                         if (recip != null)
                         {
-                            listReceipients.Add(recip);
+                            listRecipients.Add(recip);
                         }
                         else
                         {
@@ -138,7 +138,7 @@ namespace DorreBex
                 MLog.Log(ex.Message);
             }
 
-            return listReceipients;
+            return listRecipients;
         }
 
         /// <summary>
@@ -366,18 +366,18 @@ namespace DorreBex
         {
             try
             {
-                string reciverAddress = null;
+                string receiverAddress = null;
 
                 // try to read primary SMTP address property
                 if (exchangeUser != null)
                 {
-                    reciverAddress = exchangeUser.PrimarySmtpAddress;
+                    receiverAddress = exchangeUser.PrimarySmtpAddress;
 
-                    if (reciverAddress == null)
-                        reciverAddress = exchangeUser.Address;
+                    if (receiverAddress == null)
+                        receiverAddress = exchangeUser.Address;
                 }
 
-                return reciverAddress;
+                return receiverAddress;
             }
             catch
             {
