@@ -168,7 +168,7 @@ namespace DorreBex
 
 
         /// <summary>
-        /// MapiInfo(PR_HASATTACH)
+        /// MapiInfo(PR_MESSAGE_FLAGS)
         /// Email: NO VALUE
         /// MailItem in Outlook: 16
         /// MailItem in Explorer: NO VALUE
@@ -188,11 +188,11 @@ namespace DorreBex
             {
                 // Tests bit 8. From the values listed above, 12 & 8 = 8 gives true (meeting
                 // request in edit mode), while 16 & 8 = 0 and 2 & 8 = 0 give false.
-                const int PR_HAS_ATTACH_COMPOSE = 8;
+                const int MSGFLAG_UNSENT = 8;
 
-                var hasAttach = (int)mailItem.PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x0E070003");
+                var messageFlags = (int)mailItem.PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x0E070003");
 
-                return (hasAttach & PR_HAS_ATTACH_COMPOSE) == PR_HAS_ATTACH_COMPOSE;
+                return (messageFlags & MSGFLAG_UNSENT) == MSGFLAG_UNSENT;
             }
             catch
             {
