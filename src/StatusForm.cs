@@ -17,7 +17,7 @@ namespace DorreBex
         /// </summary>
         private IContainer components = null;
         private System.Windows.Forms.Label encryptMailStatusLabel;
-        private System.Windows.Forms.Button buttonRefresh;
+        private System.Windows.Forms.Button refreshButton;
 
         private readonly System.Drawing.Color colorOk = System.Drawing.Color.FromArgb(192, 255, 192);
         private readonly System.Drawing.Color colorAlert = System.Drawing.Color.LightYellow;
@@ -28,7 +28,7 @@ namespace DorreBex
             // THIS CALL IS REQUIRED BY THE WINDOWS.FORMS DESIGNER
             InitializeComponent();
             // ADD ANY CONSTRUCTOR CODE AFTER THE INITIALIZECOMPONENT() CALL
-            buttonRefresh.Text = Properties.Resources.StatusFetch;
+            refreshButton.Text = Properties.Resources.StatusFetch;
         }
 
         /// <summary>
@@ -148,14 +148,14 @@ namespace DorreBex
                     Visible = MailProperty.VellevioEncryptionEnabled(activeMailItem);
 
                     string title = MailProperty.GetVellevioTitle(activeMailItem);
-                    string n = MailProperty.GetVellevioQueues(activeMailItem);
+                    string queues = MailProperty.GetVellevioQueues(activeMailItem);
                     var s = global::DorreBex.Properties.Resources.SentEncrypted;
                     // Example: title "Vellevio" and queues "cert,notification" give
                     // "<SentEncrypted> (Vellevio = cert,notification)". Queues without a title add
                     // nothing.
-                    if (title != null && n != null)
+                    if (title != null && queues != null)
                     {
-                        s = string.Format("{0} ({1} = {2})", s, title, n);
+                        s = string.Format("{0} ({1} = {2})", s, title, queues);
                     }
                     else if (title != null)
                     {
@@ -169,7 +169,7 @@ namespace DorreBex
                     // hidden and the pane stays yellow.
                     if (uid != null)
                     {
-                        buttonRefresh.Visible = true;
+                        refreshButton.Visible = true;
 
                         if (refresh == true)
                         {
@@ -217,7 +217,7 @@ namespace DorreBex
                     }
                     else
                     {
-                        buttonRefresh.Visible = false;
+                        refreshButton.Visible = false;
                         SetText(colorAlert, s);
                     }
 
@@ -246,17 +246,17 @@ namespace DorreBex
         /// All three pane events trigger a plain redraw with no server call; only the refresh
         /// button passes true.
         /// </summary>
-        private void EncryptedMailStatus_ADXSelectionChange()
+        private void StatusForm_ADXSelectionChange()
         {
             UpdatePane(false);
         }
 
-        private void EncryptedMailStatusForm_ADXAfterFormShow()
+        private void StatusForm_ADXAfterFormShow()
         {
             UpdatePane(false);
         }
 
-        private void EncryptedMailStatusForm_ADXBeforeFormShow()
+        private void StatusForm_ADXBeforeFormShow()
         {
             UpdatePane(false);
         }
@@ -287,7 +287,7 @@ namespace DorreBex
         {
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(StatusForm));
             this.encryptMailStatusLabel = new System.Windows.Forms.Label();
-            this.buttonRefresh = new System.Windows.Forms.Button();
+            this.refreshButton = new System.Windows.Forms.Button();
             this.SuspendLayout();
             // 
             // encryptMailStatusLabel
@@ -297,24 +297,24 @@ namespace DorreBex
             // 
             // refreshButton
             // 
-            resources.ApplyResources(this.buttonRefresh, "refreshButton");
-            this.buttonRefresh.Name = "refreshButton";
-            this.buttonRefresh.UseVisualStyleBackColor = true;
-            this.buttonRefresh.Click += new System.EventHandler(this.RefreshButton_Click);
+            resources.ApplyResources(this.refreshButton, "refreshButton");
+            this.refreshButton.Name = "refreshButton";
+            this.refreshButton.UseVisualStyleBackColor = true;
+            this.refreshButton.Click += new System.EventHandler(this.RefreshButton_Click);
             // 
             // StatusForm
             // 
             resources.ApplyResources(this, "$this");
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi;
             this.BackColor = System.Drawing.SystemColors.ActiveCaption;
-            this.Controls.Add(this.buttonRefresh);
+            this.Controls.Add(this.refreshButton);
             this.Controls.Add(this.encryptMailStatusLabel);
             this.DoubleBuffered = true;
             this.Name = "StatusForm";
             this.SizeGripStyle = System.Windows.Forms.SizeGripStyle.Hide;
-            this.ADXBeforeFormShow += new ADXOlForm.BeforeFormShow_EventHandler(this.EncryptedMailStatusForm_ADXBeforeFormShow);
-            this.ADXAfterFormShow += new ADXOlForm.AfterFormShow_EventHandler(this.EncryptedMailStatusForm_ADXAfterFormShow);
-            this.ADXSelectionChange += new ADXOlForm.SelectionChange_EventHandler(this.EncryptedMailStatus_ADXSelectionChange);
+            this.ADXBeforeFormShow += new ADXOlForm.BeforeFormShow_EventHandler(this.StatusForm_ADXBeforeFormShow);
+            this.ADXAfterFormShow += new ADXOlForm.AfterFormShow_EventHandler(this.StatusForm_ADXAfterFormShow);
+            this.ADXSelectionChange += new ADXOlForm.SelectionChange_EventHandler(this.StatusForm_ADXSelectionChange);
             this.ResumeLayout(false);
             this.PerformLayout();
         }
