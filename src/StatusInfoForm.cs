@@ -48,10 +48,6 @@ namespace DorreBex
             }
         }
 
-        ~StatusInfoForm()
-        {
-        }
-
         private async Task FetchInfoAsync()
         {
             // Any missing input returns without touching statuses. ShowInfoAsync then treats a
